@@ -1,0 +1,16 @@
+using System.IO;
+
+namespace DiskWise.Core
+{
+    /// <summary>Locates the user's Downloads folder; empty when it doesn't exist.</summary>
+    public static class KnownFolders
+    {
+        public static string Downloads()
+        {
+            // Only the conventional profile\Downloads path is checked, so a relocated Downloads
+            // folder yields an empty string.
+            var fallback = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+            return Directory.Exists(fallback) ? fallback : "";
+        }
+    }
+}
