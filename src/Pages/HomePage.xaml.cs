@@ -173,9 +173,9 @@ namespace DiskWise.Pages
             {
                 var done = new List<CategoryResult>();
                 // Progress<T> posts back to the UI thread. Each finished category redraws the bar,
-                // and whatever is not yet counted stays under "Still scanning…". A post still queued
-                // when a newer pass (another drive, say) cancels this one is dropped, so it cannot
-                // draw this drive's categories over that drive's bar.
+                // and whatever is not yet counted stays under "Still scanning…".
+                // A post still queued when a newer pass (another drive, say) cancels this one is
+                // dropped, so it cannot draw this drive's categories over that drive's bar.
                 var progress = new Progress<CategoryResult>(r =>
                 {
                     if (ct.IsCancellationRequested) return;
