@@ -45,14 +45,14 @@ namespace DiskWise.Core
             return await Task.Run(() =>
             {
                 var items = new List<CleanupItem>();
-                // This holds the Windows folder, not a temp folder; it is empty when that folder
-                // cannot be resolved, so every use is guarded.
-                var tmp = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+                // The Windows folder; it is empty when that folder cannot be resolved, so every use
+                // is guarded.
+                var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
                 var localApp = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
                 // 1) Temp folders.
                 var tempDirs = new List<string> { Path.GetTempPath() };
-                if (!string.IsNullOrEmpty(tmp)) tempDirs.Add(Path.Combine(tmp, "Temp"));
+                if (!string.IsNullOrEmpty(windows)) tempDirs.Add(Path.Combine(windows, "Temp"));
                 // Selected by default because safe is true; the card appears only when the folders
                 // hold bytes and entries.
                 AddDirContents(items, tempDirs, "Temporary & cache files",
@@ -126,9 +126,9 @@ namespace DiskWise.Core
 
                 // 5) Windows Update download cache (admin only — if SoftwareDistribution is
                 //    locked, AddDirContents's zero-size guard simply drops the card).
-                if (!string.IsNullOrEmpty(tmp)) AddDirContents(items, new List<string>
+                if (!string.IsNullOrEmpty(windows)) AddDirContents(items, new List<string>
                 {
-                    Path.Combine(tmp, @"SoftwareDistribution\Download"),
+                    Path.Combine(windows, @"SoftwareDistribution\Download"),
                 }, "Windows Update leftovers",
                     "Downloaded update packages that are already installed (needs admin)",
                     "\uE895", safe: true, ct);
