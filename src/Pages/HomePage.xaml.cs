@@ -179,7 +179,7 @@ namespace DiskWise.Pages
                 var progress = new Progress<CategoryResult>(r =>
                 {
                     if (ct.IsCancellationRequested) return;
-                    done!.Add(r);
+                    done.Add(r);
                     RenderBar(BuildSegments(_current!, done, complete: false));
                 });
 
@@ -374,12 +374,12 @@ namespace DiskWise.Pages
                 {
                     // Successful items drop out of the list. Failed ones stay but are unticked, so
                     // pressing the button again does not silently retry them.
-                    foreach (var removed in result.Items)
+                    foreach (var itemResult in result.Items)
                     {
-                        if (removed.Succeeded)
-                            _suggestions.Remove(removed.Item);
+                        if (itemResult.Succeeded)
+                            _suggestions.Remove(itemResult.Item);
                         else
-                            removed.Item.IsSelected = false;
+                            itemResult.Item.IsSelected = false;
                     }
 
                     // Rereads free and used space right away, so the header reflects the clean-up
