@@ -9,8 +9,8 @@ namespace DiskWise.Core
         {
             // Only the conventional profile\Downloads path is checked, so a relocated Downloads
             // folder yields an empty string.
-            var fallback = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
-            return Directory.Exists(fallback) ? fallback : "";
+            var downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+            return Directory.Exists(downloads) ? downloads : "";
         }
     }
 }
