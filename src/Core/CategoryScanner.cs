@@ -2,7 +2,7 @@ using System.IO;
 
 namespace DiskWise.Core
 {
-    /// <summary>One locality of disk usage (e.g. "Apps &amp; games").</summary>
+    /// <summary>One category of disk usage (e.g. "Apps &amp; games").</summary>
     public sealed record CategoryResult(string Name, long Bytes);
 
     /// <summary>Snapshot of drive capacity at a point in time.</summary>
